@@ -38,6 +38,7 @@ namespace ValheimBikeMod.Example
             Bike = Object.Instantiate(ZNetScene.instance.GetPrefab(ValheimBikePlugin.PrefabName), at, Quaternion.identity);
             Controller = Bike.GetComponent<BikeController>();
             Mount = Bike.GetComponent<BikeMountController>();
+            Host.Step();                                 // the bike's first frame (Start) passes before anyone gets on
             return Bike;
         }
 
