@@ -144,12 +144,10 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; private set; }
         public AcceptableValueBase AcceptableValues { get; private set; }
-        public object[] Tags { get; private set; }
     }
 
     public abstract class AcceptableValueBase

@@ -19,7 +19,7 @@ public interface Hoverable
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft, Center }
+    public enum MessageType { Center }
 }
 
 public class HitData

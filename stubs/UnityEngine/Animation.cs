@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's Animator, AnimationClip and audio. The Animator finds humanoid bones by
 // name and, each frame before LateUpdate, writes its pose: with no clip sampling (the engine's work), the
-// rest pose it first saw. Audio keeps its settings and whether it plays; no sound is made.
+// rest pose it first saw. An AudioSource keeps its clip, loop and volume and whether it plays; no sound is made.
 using System.Collections.Generic;
 using UnityEngine.Playables;
 
@@ -13,7 +13,7 @@ namespace UnityEngine
         LeftUpperArm, LeftLowerArm, LeftHand, RightUpperArm, RightLowerArm, RightHand
     }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms }
     public enum AnimatorUpdateMode { Normal, AnimatePhysics }
 
     public class Animator : Behaviour
@@ -62,17 +62,13 @@ namespace UnityEngine
         public bool isHumanMotion { get; internal set; }
     }
 
-    public class AudioClip : Object
-    {
-        public float length { get; internal set; }
-    }
+    public class AudioClip : Object { }
 
     public class AudioSource : Behaviour
     {
         public AudioClip clip { get; set; }
         public bool loop { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool isPlaying { get; private set; }
         public void Play() { isPlaying = clip != null; }
         public void Stop() { isPlaying = false; }

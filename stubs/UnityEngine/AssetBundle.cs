@@ -3,7 +3,7 @@
 //   node PATH X Y Z [LAYER]            a GameObject at that local position (PATH is parent/child/...)
 //   box PATH CX CY CZ SX SY SZ         a BoxCollider on that node
 //   clip NAME LENGTH humanoid|generic  an AnimationClip
-//   audio NAME LENGTH                  an AudioClip
+//   audio NAME                         an AudioClip (silent)
 // A root node is a prefab: an asset that gets no messages until it is instantiated.
 using System.Collections.Generic;
 using System.Globalization;
@@ -46,7 +46,7 @@ namespace UnityEngine
                         bundle.assets.Add(new AnimationClip { name = p[1], length = F(p[2]), isHumanMotion = p[3] == "humanoid" });
                         break;
                     case "audio":
-                        bundle.assets.Add(new AudioClip { name = p[1], length = F(p[2]) });
+                        bundle.assets.Add(new AudioClip { name = p[1] });
                         break;
                 }
             }

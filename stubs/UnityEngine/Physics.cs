@@ -5,9 +5,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum RigidbodyInterpolation { None, Interpolate }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum RigidbodyInterpolation { Interpolate }
+    public enum ForceMode { Acceleration, VelocityChange }
+    public enum QueryTriggerInteraction { Ignore }
 
     public class Rigidbody : Component
     {
@@ -15,7 +15,6 @@ namespace UnityEngine
         Vector3? movePosition;
         Quaternion? moveRotation;
 
-        public float mass = 1f;
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
@@ -36,9 +35,7 @@ namespace UnityEngine
         void Add(ref Vector3 now, ref Vector3 perSecond, Vector3 v, ForceMode mode)
         {
             if (mode == ForceMode.VelocityChange) now += v;
-            else if (mode == ForceMode.Impulse) now += v / mass;
-            else if (mode == ForceMode.Acceleration) perSecond += v;
-            else perSecond += v / mass;
+            else perSecond += v;
         }
 
         internal override void OnWake() { Physics.bodies.Add(this); }
@@ -146,7 +143,7 @@ namespace UnityEngine
             {
                 GameObject go = c.gameObject;
                 if (!go.activeInHierarchy || go.peer != Host.Peer || (layerMask & (1 << go.layer)) == 0) continue;
-                if (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
+                if (c.isTrigger) continue;                                       // QueryTriggerInteraction.Ignore
                 Bounds b = c.bounds;
                 if (Gap(b, origin) < radius)
                 {

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Playables
 {
-    public enum DirectorUpdateMode { DSPClock, GameTime }
+    public enum DirectorUpdateMode { GameTime }
 
     public struct PlayableGraph
     {
@@ -23,7 +23,6 @@ namespace UnityEngine.Playables
         public void SetTimeUpdateMode(DirectorUpdateMode mode) { data.mode = mode; }
         public void Play() { data.playing = true; }
         public void Destroy() { data.destroyed = true; }
-        public int GetOutputCount() { return IsValid() ? data.outputs.Count : 0; }
         public Animations.AnimationPlayableOutput GetOutput(int index) { return data.outputs[index]; }
     }
 }
