@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace ValheimBikeMod
@@ -29,16 +30,9 @@ namespace ValheimBikeMod
             _mode = mode;
             Source.Stop();
             if (mode == 0) return;
-            Source.clip = Find(mode == 2 ? sprintFragment : pedalFragment);
+            List<AudioClip> clips = ValheimBikePlugin.AudioClipsWith(mode == 2 ? sprintFragment : pedalFragment);
+            Source.clip = clips.Count > 0 ? clips[0] : null;
             Source.Play();
-        }
-
-        private static AudioClip Find(string fragment)
-        {
-            if (ValheimBikePlugin.AudioClips != null)
-                foreach (AudioClip clip in ValheimBikePlugin.AudioClips)
-                    if (clip != null && clip.name.ToLowerInvariant().Contains(fragment)) return clip;
-            return null;
         }
     }
 }

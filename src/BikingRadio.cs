@@ -12,7 +12,7 @@ namespace ValheimBikeMod
         public string radioFragment = "radio";
         [Range(0f, 1f)] public float startVolume = 0.5f;
 
-        private readonly List<AudioClip> _tracks = new List<AudioClip>();
+        private List<AudioClip> _tracks;
         private int _track;
         private bool _off;
 
@@ -23,9 +23,7 @@ namespace ValheimBikeMod
             Source = gameObject.AddComponent<AudioSource>();
             Source.loop = true;
             Source.volume = startVolume;
-            if (ValheimBikePlugin.AudioClips != null)
-                foreach (AudioClip clip in ValheimBikePlugin.AudioClips)
-                    if (clip != null && clip.name.ToLowerInvariant().Contains(radioFragment)) _tracks.Add(clip);
+            _tracks = ValheimBikePlugin.AudioClipsWith(radioFragment);
             _tracks.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Logging;
@@ -54,6 +55,16 @@ namespace ValheimBikeMod
             Add<BikeAudio>();
             Add<BikingRadio>();
             Add<BikeMountController>();
+        }
+
+        /// <summary>The audio clips whose lower-cased names hold the fragment, in bundle order.</summary>
+        internal static List<AudioClip> AudioClipsWith(string fragment)
+        {
+            var found = new List<AudioClip>();
+            if (AudioClips != null)
+                foreach (AudioClip clip in AudioClips)
+                    if (clip != null && clip.name.ToLowerInvariant().Contains(fragment)) found.Add(clip);
+            return found;
         }
 
         private void Add<T>() where T : Component

@@ -62,8 +62,7 @@ namespace ValheimBikeMod.Tests
         {
             GameObject prefab = ZNetScene.instance.GetPrefab("Bicycle");
             prefab.transform.Find("FrontWheel").gameObject.AddComponent<Renderer>().bounds = new Bounds(Vector3.zero, new Vector3(0.1f, 1.4f, 1.4f));
-            Object.Destroy(W.Bike);
-            W.Spawn(Vector3.zero);
+            Respawn();
             Mount();
             Hold(20, KeyCode.W);
             Assert.Equal(W.Bike.transform.position.z / (2f * Mathf.PI * 0.7f) * 360f, Roll(V.frontWheel), 0);

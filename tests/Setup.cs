@@ -54,6 +54,13 @@ namespace ValheimBikeMod.Tests
 
         protected T Get<T>() => W.Bike.GetComponent<T>();
 
+        /// <summary>Replaces the bike with a new one from the prefab at the origin.</summary>
+        protected void Respawn()
+        {
+            UnityEngine.Object.Destroy(W.Bike);
+            W.Spawn(Vector3.zero);
+        }
+
         public void Dispose()
         {
             Host.Reset();

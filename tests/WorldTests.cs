@@ -21,12 +21,6 @@ namespace ValheimBikeMod.Tests
 
         void Ground(System.Func<Vector3, float> height) => ZoneSystem.instance.m_groundHeight = height;
 
-        void Respawn()
-        {
-            Object.Destroy(W.Bike);
-            W.Spawn(Vector3.zero);
-        }
-
         [Fact]
         public void Terrain_HoldsGroundPitchesToSlopeSlowsOnSteepClimbAndFallsOffEdges()
         {

@@ -16,7 +16,7 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> scripts = new List<MonoBehaviour>();
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
-        static int fixedSteps, nextSeq;
+        static int fixedSteps;
 
         /// <summary>The client whose objects are running or being made (0 unless the host sets it).</summary>
         public static int Peer;
@@ -66,7 +66,6 @@ namespace UnityEngine
         {
             var attr = (DefaultExecutionOrder)System.Attribute.GetCustomAttribute(b.GetType(), typeof(DefaultExecutionOrder));
             b.order = attr != null ? attr.order : 0;
-            b.seq = nextSeq++;
             int i = scripts.Count;
             while (i > 0 && scripts[i - 1].order > b.order) i--;
             scripts.Insert(i, b);

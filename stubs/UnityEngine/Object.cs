@@ -65,9 +65,7 @@ namespace UnityEngine
             clone.name = src.name + "(Clone)";
             clone.transform.SetPositionAndRotation(position, rotation);
             foreach (var pair in pairs) CopyFields(pair.Key, pair.Value, map);
-            var all = new List<Component>();
-            clone.Collect(all, true);
-            foreach (Component c in all) c.gameObject.Wake(c);
+            foreach (var pair in pairs) pair.Value.gameObject.Wake(pair.Value);
             return (T)(Object)clone;
         }
 
@@ -139,7 +137,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken, live, started;
-        internal int order, seq;
+        internal int order;
 
         internal override void OnWake()
         {
