@@ -398,7 +398,7 @@ namespace ValheimBikeMod
         }
 
         /// <summary>GTA-style bowling: characters in the ride path are knocked flying at speed.
-        /// Characters of the player faction are excluded.</summary>
+        /// Characters of the player faction and tamed animals are excluded.</summary>
         private void LaunchCharacters(Vector3 from, Vector3 delta)
         {
             if (!BikeConfig.SendEnemiesFlying(sendEnemiesFlying)) return;
@@ -414,7 +414,7 @@ namespace ValheimBikeMod
                 Character ch = hit.collider ? hit.collider.GetComponentInParent<Character>() : null;
                 if (ch == null) continue;
                 if (IsOwnOrRider(hit.collider)) continue;
-                if (ch.m_faction == Character.Faction.Players) continue;    // PvP fights are unaffected
+                if (ch.m_faction == Character.Faction.Players || ch.IsTamed()) continue;    // PvP fights and pets are unaffected
                 // Each bike hits a character once per window even if its
                 // sphere cast catches through several frames.
                 if (s_nextLaunch.TryGetValue(ch, out float nextHit) && Time.time < nextHit) continue;
@@ -825,8 +825,8 @@ namespace ValheimBikeMod
                 if (smallW > 0f && Mathf.Max(ext.x, ext.z) < smallW) continue;
                 if (hit.collider.bounds.max.y < buttY + smallH) continue;
                 if (hit.collider.GetComponentInParent<Pickable>() != null) continue;
-                // With Destruction Mode on, breakables don't block: they get smashed.
-                if (BikeConfig.DestructionMode(false) && FindDestructible(hit.collider) != null) continue;
+                // With Destruction Mode on, breakables hit fast enough to smash don't block.
+                if (BikeConfig.DestructionMode(false) && Mathf.Abs(kinematicSpeed) > 2.5f && FindDestructible(hit.collider) != null) continue;
                 // Contacts below the step-over height are ridden over.
                 if (hit.point.y < buttY + stepOverHeight) continue;
                 float d = hit.distance - collisionSkin;

@@ -184,13 +184,16 @@ namespace ValheimBikeMod.Tests
             Assert.Equal(1e6f - 4 * 9999f, tough.m_health);
             Assert.True(Pos.z > 50f);
 
-            Restart("[Riding]\nDestructionMode = false\n");
-            GameObject rock = Box(20f, new Vector3(1f, 4f, 1f));
-            rock.AddComponent<MineRock>();
-            Mount();
-            Hold(200, KeyCode.W);
-            Assert.True(rock);
-            Assert.InRange(Pos.z, 18.5f, 19.5f);
+            foreach (string blocked in new[] { "[Riding]\nDestructionMode = false\n", "[Speed]\nBaseSpeed = 2\n" })
+            {
+                Restart(blocked);
+                GameObject rock = Box(20f, new Vector3(1f, 4f, 1f));
+                rock.AddComponent<MineRock>();
+                Mount();
+                Hold(600, KeyCode.W);
+                Assert.True(rock);
+                Assert.InRange(Pos.z, 18.5f, 19.5f);
+            }
         }
 
         GameObject Monster(float z, bool player = false)
@@ -215,12 +218,16 @@ namespace ValheimBikeMod.Tests
         public void BowlingEnemies_LaunchesMonstersScaledByPowerOnceAndNeverPlayers()
         {
             Player other = Monster(12f, true).GetComponent<Player>();
+            GameObject pet = Monster(16f);
+            pet.GetComponent<Character>().m_tamed = true;
             Vector3 v1 = BowlAt(20f, out Character monster);
             Assert.Equal(100f - 25f * 12f / 9f, monster.m_health, 2);
             Assert.True(monster.IsStaggering());
             Assert.True(v1.z > 10f && v1.y > 0f);
             Assert.Equal(100f, other.m_health);
             Assert.False(other.IsStaggering());
+            Assert.Equal(100f, pet.GetComponent<Character>().m_health);
+            Assert.Equal(Vector3.zero, pet.GetComponent<Rigidbody>().velocity);
 
             Restart("[Riding]\nEnemyLaunchPower = 2\n");
             Vector3 v2 = BowlAt(20f, out monster);

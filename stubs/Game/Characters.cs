@@ -46,12 +46,14 @@ public class Character : MonoBehaviour
 
     public Faction m_faction = Faction.ForestMonsters;
     public float m_health = 100f;
+    public bool m_tamed;
     protected ZNetView m_nview;
     bool m_staggering;
 
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public bool IsDead() { return m_health <= 0f; }
+    public bool IsTamed() { return m_tamed; }
     public bool IsStaggering() { return m_staggering; }
     public void Stagger(Vector3 forceDirection) { m_staggering = true; }
 
