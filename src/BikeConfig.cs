@@ -166,7 +166,7 @@ namespace ValheimBikeMod
             if (_dismountKey.Value == KeyCode.Space)   { _dismountKey.Value  = KeyCode.E; moved = true; }   // Space -> E
             if (_radioNextKey.Value == KeyCode.E)      { _radioNextKey.Value = KeyCode.N; moved = true; }   // E -> N
             if (_radioOffKey.Value  == KeyCode.R)      { _radioOffKey.Value  = KeyCode.B; moved = true; }   // R -> B
-            if (Mathf.Approximately(_turnRate.Value, 85f)) { _turnRate.Value = 110f; moved = true; }        // snappier default turning
+            if (Mathf.Approximately(_turnRate.Value, 85f)) { _turnRate.Value = 130f; moved = true; }        // snappier default turning
 
             _layout.Value = CurrentLayout;
             if (moved)

@@ -118,6 +118,8 @@ namespace ValheimBikeMod
         private readonly AnimationClip[] _clips = new AnimationClip[COUNT];
         private readonly float[] _weights = new float[COUNT];
         private readonly float[] _times = new float[COUNT];
+        private float _pedalPhase;   // crank phase at the last pose
+        private float _pedalTurns;   // crank turns into the pedal loop
         private bool _graphReady;
         private float _outputWeight;
 
@@ -406,7 +408,9 @@ namespace ValheimBikeMod
                 return Mathf.Repeat(_times[PEDAL] + Time.deltaTime, Length(PEDAL));
 
             float phase = Mathf.Repeat(_visual.PedalPhase - _visual.LeftPedalBottomPhase, 1f);
-            return Mathf.Repeat(loopLeftBottomTime + phase / revolutionsPerLoop, 1f) * Length(PEDAL);
+            _pedalTurns = Mathf.Repeat(_pedalTurns + Mathf.Repeat(phase - _pedalPhase + 0.5f, 1f) - 0.5f, revolutionsPerLoop);
+            _pedalPhase = phase;
+            return Mathf.Repeat(loopLeftBottomTime + _pedalTurns / revolutionsPerLoop, 1f) * Length(PEDAL);
         }
 
         private void LateUpdate()

@@ -278,12 +278,12 @@ namespace ValheimBikeMod
 
             float rockRight = 0f;
             float maxRock = BikeConfig.SprintRockAngle(5f);
-            // With positive crankDirection, pb is phi plus π, so rockRight =
+            // pb is phi plus π, so rockRight =
             // maxRock·cos(phi)·SprintWeight. That is full right when the left pedal points
             // forward, full left when it points back, and zero at top and bottom.
             if (crankRig && maxRock > 0f && SprintWeight > 0f)
             {
-                float pb = _pedalBase - PedalPhase * 2f * Mathf.PI + Mathf.PI;
+                float pb = _pedalBase - (crankDirection < 0f ? -1f : 1f) * PedalPhase * 2f * Mathf.PI + Mathf.PI;
                 rockRight = -maxRock * Mathf.Cos(pb) * SprintWeight;
             }
 

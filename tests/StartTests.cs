@@ -37,7 +37,7 @@ namespace ValheimBikeMod.Tests
             Restart("[Controls - keyboard]\nDismountKey = Space\nRadioNextKey = E\nRadioOffKey = R\nBunnyHopKey = G\n" +
                     "[Handling]\nTurnRate = 85\n[Speed]\nBaseSpeed = 500\n[Internal]\nControlLayoutVersion = 1\n");
             string cfg = ConfigText;
-            foreach (string line in new[] { "DismountKey = E", "RadioNextKey = N", "RadioOffKey = B", "TurnRate = 110", "ControlLayoutVersion = 2", "BunnyHopKey = G", "BaseSpeed = 60" })
+            foreach (string line in new[] { "DismountKey = E", "RadioNextKey = N", "RadioOffKey = B", "TurnRate = 130", "ControlLayoutVersion = 2", "BunnyHopKey = G", "BaseSpeed = 60" })
                 Assert.Contains(line + "\n", cfg);
             Assert.Contains("moved old default keys", Log.ToString());
 
