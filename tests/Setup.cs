@@ -27,13 +27,13 @@ namespace ValheimBikeMod.Tests
         protected void Restart(string config)
         {
             Host.Reset();
-            string dir = Path.Combine(Root, "BepInEx", "config");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, ValheimBikePlugin.PluginGuid + ".cfg"), config);
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.WriteAllText(ConfigPath, config);
             W = World.Create(Root);
         }
 
-        protected string ConfigText => File.ReadAllText(Path.Combine(Root, "BepInEx", "config", ValheimBikePlugin.PluginGuid + ".cfg"));
+        string ConfigPath => Path.Combine(Root, "BepInEx", "config", ValheimBikePlugin.PluginGuid + ".cfg");
+        protected string ConfigText => File.ReadAllText(ConfigPath);
 
         /// <summary>Holds the keys for the frames, then lets them go.</summary>
         protected static void Hold(int frames, params KeyCode[] keys)
