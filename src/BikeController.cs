@@ -498,8 +498,8 @@ namespace ValheimBikeMod
             float groundAtPos = sampleCount > 0 ? sum / sampleCount : (hasMid ? midY : _smoothGroundY);
             bool hasGround = sampleCount > 0 || hasMid;
 
-            float bittockTargetY = groundAtPos + groundClearance;
-            bool canFollowGround = hasGround && bittockTargetY > pos.y - maxReconnectDrop;
+            float groundedTargetY = groundAtPos + groundClearance;
+            bool canFollowGround = hasGround && groundedTargetY > pos.y - maxReconnectDrop;
 
             float waterY = WaterLevel();
             bool deepWater = !float.IsNaN(waterY) && hasGround && groundAtPos < waterY - deepWaterDepth;
@@ -637,12 +637,12 @@ namespace ValheimBikeMod
                 verticalSpeed = Mathf.Max(verticalSpeed - gravity * dt, -maxFallSpeed);
                 nextPos.y = pos.y + verticalSpeed * dt;
 
-                if (hasGround && verticalSpeed <= 0f && nextPos.y <= bittockTargetY)
+                if (hasGround && verticalSpeed <= 0f && nextPos.y <= groundedTargetY)
                 {
                     // Touchdown (airborne any distance counts - Landed event
                     // scales the ragdoll punch by speed; flat geometry included).
                     landedSpeed = Mathf.Max(0.01f, -verticalSpeed);
-                    nextPos.y = bittockTargetY;
+                    nextPos.y = groundedTargetY;
                     _smoothGroundY = groundAtPos;
                     _groundYVel = 0f;
                     if (hasFront) _smoothFrontY = frontY;

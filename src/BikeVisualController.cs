@@ -208,14 +208,14 @@ namespace ValheimBikeMod
             float dt = Time.deltaTime;
 
             // --- always-present rolling ---
-            Vector3 posGuard = transform.position;
+            Vector3 pos = transform.position;
             // If the position ever goes non-finite, skip this frame rather than feed NaN into
             // the rotation writes below.
-            if (!Finite(posGuard)) { lastPos = posGuard; return; }
+            if (!Finite(pos)) { lastPos = pos; return; }
             // Only travel along bike forward counts. Sideways slide does not roll the wheels, and
             // reversing gives negative travel that rolls them backward.
-            float travelled = Vector3.Dot(posGuard - lastPos, transform.forward);
-            lastPos = posGuard;
+            float travelled = Vector3.Dot(pos - lastPos, transform.forward);
+            lastPos = pos;
             // Defend against a single translation spike (teleport) that would fling the
             // travelled distance to a huge or non-finite value.
             if (float.IsNaN(travelled) || float.IsInfinity(travelled) || Mathf.Abs(travelled) > 20f)

@@ -78,16 +78,16 @@ namespace ValheimBikeMod
                 {
                     float yaw = Mathf.Clamp(Vector3.SignedAngle(Vector3.ProjectOnPlane(f.bikeForward, f.bikeUp), flatD, f.bikeUp), -75f, 75f);
                     float pitch = Mathf.Clamp(-Mathf.Asin(Mathf.Clamp(Vector3.Dot(d, f.bikeUp), -1f, 1f)) * Mathf.Rad2Deg, -35f, 35f);
-                    Quaternion look2 = Quaternion.AngleAxis(yaw * f.lookWeight, f.bikeUp) *
-                                       Quaternion.AngleAxis(pitch * f.lookWeight, Quaternion.AngleAxis(yaw, f.bikeUp) * f.bikeRight);
+                    Quaternion lookRotation = Quaternion.AngleAxis(yaw * f.lookWeight, f.bikeUp) *
+                                              Quaternion.AngleAxis(pitch * f.lookWeight, Quaternion.AngleAxis(yaw, f.bikeUp) * f.bikeRight);
                     // With a neck bone, 35% of the rotation goes to the neck and then 65% to the
                     // head; without one, the head takes all of it.
                     if (b.neck)
                     {
-                        b.neck.rotation = Quaternion.Slerp(Quaternion.identity, look2, 0.35f) * b.neck.rotation;
-                        b.head.rotation = Quaternion.Slerp(Quaternion.identity, look2, 0.65f) * b.head.rotation;
+                        b.neck.rotation = Quaternion.Slerp(Quaternion.identity, lookRotation, 0.35f) * b.neck.rotation;
+                        b.head.rotation = Quaternion.Slerp(Quaternion.identity, lookRotation, 0.65f) * b.head.rotation;
                     }
-                    else b.head.rotation = look2 * b.head.rotation;
+                    else b.head.rotation = lookRotation * b.head.rotation;
                 }
             }
         }
