@@ -169,7 +169,7 @@ namespace ValheimBikeMod
 
             _bones = RiderBones.FromAnimator(_rider);
             if (_bones == null || !_bones.Valid)
-                Log("rider Animator is not humanoid (isHuman=" + _rider.isHuman.ToString() + ") - pose layer disabled.");
+                Log("rider Animator is not humanoid (isHuman=" + _rider.isHuman + ") - pose layer disabled.");
 
             ResolveClips();
             if (_clips[PEDAL] != null && _rider.isHuman)
@@ -221,7 +221,7 @@ namespace ValheimBikeMod
         private void BuildGraph()
         {
             DestroyGraph();
-            _graph = PlayableGraph.Create("ValheimBikeRider_" + _rider.GetInstanceID().ToString());
+            _graph = PlayableGraph.Create("ValheimBikeRider_" + _rider.GetInstanceID());
             _graph.SetTimeUpdateMode(DirectorUpdateMode.GameTime);
             _output = AnimationPlayableOutput.Create(_graph, "bike", _rider);
             _mixer = AnimationMixerPlayable.Create(_graph, COUNT);
@@ -251,9 +251,8 @@ namespace ValheimBikeMod
                 _visual == null || !_visual.HasCrank)
                 return 0f;
 
-            Transform t = transform;
-            Vector3 up = t.up;
-            Vector3 forward = t.forward;
+            Vector3 up = transform.up;
+            Vector3 forward = transform.forward;
             Vector3 hipToThigh = _bones.lThigh.position - _bones.hips.position;
             float thighDrop = Mathf.Max(0f, -Vector3.Dot(hipToThigh, up));
             Vector3 thigh = _mount.seatPoint.position + up * (BikeConfig.SeatHipHeight(0.1f) - thighDrop);
@@ -391,8 +390,7 @@ namespace ValheimBikeMod
 
         private void AdvanceLoop(int i, float dt)
         {
-            float length = Length(i);
-            _times[i] = Mathf.Repeat(_times[i] + dt, length);
+            _times[i] = Mathf.Repeat(_times[i] + dt, Length(i));
         }
 
         private float Length(int i)

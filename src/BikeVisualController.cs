@@ -318,9 +318,8 @@ namespace ValheimBikeMod
                 // apart, each at its own lateral offset.
                 float phi = _pedalBase - dir * PedalPhase * 2f * Mathf.PI;
                 Vector3 along = (fC * Mathf.Cos(phi) + uC * Mathf.Sin(phi)) * _pedalRadius;
-                Vector3 opp = -along;
                 Vector3 left = axle + rC * plSide + along;
-                Vector3 right = axle + rC * prSide + opp;
+                Vector3 right = axle + rC * prSide - along;
                 if (Finite(left)) pedalLeft.position = left;   // never write NaN into Transform.position
                 if (Finite(right)) pedalRight.position = right;
                 // Pedals circle the axle without tumbling, because their rotations stay at rest.

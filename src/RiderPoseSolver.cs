@@ -72,7 +72,7 @@ namespace ValheimBikeMod
             // bike right turned by the full yaw, and both angles are scaled by lookWeight.
             if (b.head && f.lookWeight > 0f && f.lookDirection.sqrMagnitude > 0.01f)
             {
-                Vector3 look = f.lookDirection; Vector3 d = look.normalized;
+                Vector3 d = f.lookDirection.normalized;
                 Vector3 flatD = Vector3.ProjectOnPlane(d, f.bikeUp);
                 if (flatD.sqrMagnitude > 1e-4f)
                 {
