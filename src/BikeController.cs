@@ -4,11 +4,11 @@ namespace ValheimBikeMod
 {
     /// <summary>
     /// Dual-mode arcade bicycle:
-    ///   A) stable kinematic movement ............... StableMove integrates speed, heading
+    ///   - stable kinematic movement ................ StableMove integrates speed, heading
     ///      and pitch and moves the kinematic rigidbody each FixedUpdate
-    ///   B) dual wheel-ground sampling .............. front + rear probes for pitch,
+    ///   - dual wheel-ground sampling ............... front + rear probes for pitch,
     ///      averaged for height, plus a deep-water guard
-    ///   C) tricks and terrain ...................... wheelie / stoppie, bunny hop,
+    ///   - tricks and terrain ....................... wheelie / stoppie, bunny hop,
     ///      climbing speed loss on steep slopes
     ///
     /// Vertical: the bike HOLDS THE GROUND and rides over bumps (ground follow), with a
@@ -462,7 +462,7 @@ namespace ValheimBikeMod
         }
 
 
-        // --- Approach A: controlled kinematic movement ---
+        // --- Controlled kinematic movement ---
         private void StableMove()
         {
             float dt = Time.fixedDeltaTime;
@@ -609,7 +609,7 @@ namespace ValheimBikeMod
             Vector3 delta = flatFwd * kinematicSpeed * dt;
 
             // Breakable obstacles in the direction of travel are smashed when
-            // Destruction Mode is on (default OFF) and the bike is moving fast enough.
+            // Destruction Mode is on and the bike is moving fast enough.
             if (BikeConfig.DestructionMode(false) && delta.sqrMagnitude > 1e-8f && Mathf.Abs(kinematicSpeed) > 2.5f)
                 DestroyObstacles(pos, delta);
 
@@ -701,7 +701,7 @@ namespace ValheimBikeMod
             if (collisionSpeed > 0f) Crashed?.Invoke(collisionSpeed);
         }
 
-        // --- Approach B: dynamic rigidbody movement (fallback) ---
+        // --- Dynamic rigidbody movement (fallback) ---
         private void DynamicMove()
         {
             if (rb.isKinematic) return;
