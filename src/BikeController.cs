@@ -288,7 +288,7 @@ namespace ValheimBikeMod
             _pendingHopSpeed = 0f;
         }
 
-        /// <summary>Bunny hop (V while moving): vertical speed from h = v²/2g.</summary>
+        /// <summary>Bunny hop: vertical speed from h = v²/2g.</summary>
         public bool Hop(float height)
         {
             if (!CanHop || _pendingHopSpeed > 0f) return false;
