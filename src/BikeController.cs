@@ -172,6 +172,9 @@ namespace ValheimBikeMod
         private static readonly System.Collections.Generic.Dictionary<Character, float> s_nextLaunch =
             new System.Collections.Generic.Dictionary<Character, float>();
 
+        // Above this speed Destruction Mode smashes breakables, so they no longer block.
+        private const float SmashSpeed = 2.5f;
+
         // Per-object smash cooldown.
         private static readonly System.Collections.Generic.Dictionary<Component, float> s_nextSmash =
             new System.Collections.Generic.Dictionary<Component, float>();
@@ -610,7 +613,7 @@ namespace ValheimBikeMod
 
             // Breakable obstacles in the direction of travel are smashed when
             // Destruction Mode is on and the bike is moving fast enough.
-            if (BikeConfig.DestructionMode(false) && delta.sqrMagnitude > 1e-8f && Mathf.Abs(kinematicSpeed) > 2.5f)
+            if (BikeConfig.DestructionMode(false) && delta.sqrMagnitude > 1e-8f && Mathf.Abs(kinematicSpeed) > SmashSpeed)
                 DestroyObstacles(pos, delta);
 
             if (delta.sqrMagnitude > 1e-8f && SweepBlocked(pos, delta, out float allowed))
@@ -826,7 +829,7 @@ namespace ValheimBikeMod
                 if (hit.collider.bounds.max.y < buttY + smallH) continue;
                 if (hit.collider.GetComponentInParent<Pickable>() != null) continue;
                 // With Destruction Mode on, breakables hit fast enough to smash don't block.
-                if (BikeConfig.DestructionMode(false) && Mathf.Abs(kinematicSpeed) > 2.5f && FindDestructible(hit.collider) != null) continue;
+                if (BikeConfig.DestructionMode(false) && Mathf.Abs(kinematicSpeed) > SmashSpeed && FindDestructible(hit.collider) != null) continue;
                 // Contacts below the step-over height are ridden over.
                 if (hit.point.y < buttY + stepOverHeight) continue;
                 float d = hit.distance - collisionSkin;
