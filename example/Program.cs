@@ -24,10 +24,7 @@ namespace ValheimBikeMod.Example
                 switch (p[0])
                 {
                     case "hold":
-                        KeyCode[] keys = Array.ConvertAll(p[1].Split('+'), k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true));
-                        foreach (KeyCode k in keys) UnityEngine.Input.Hold(k);
-                        Host.Step(int.Parse(p[2]));
-                        foreach (KeyCode k in keys) UnityEngine.Input.Release(k);
+                        World.Hold(int.Parse(p[2]), Array.ConvertAll(p[1].Split('+'), k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)));
                         break;
                     case "wait":
                         Host.Step(int.Parse(p[1]));

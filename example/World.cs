@@ -42,6 +42,14 @@ namespace ValheimBikeMod.Example
             return Bike;
         }
 
+        /// <summary>Holds the keys for the frames, then lets them go.</summary>
+        public static void Hold(int frames, params KeyCode[] keys)
+        {
+            foreach (KeyCode k in keys) UnityEngine.Input.Hold(k);
+            Host.Step(frames);
+            foreach (KeyCode k in keys) UnityEngine.Input.Release(k);
+        }
+
         /// <summary>A player standing at the origin, facing +z: collider, body, eye, and an Animator on
         /// "Visual" over bones named after HumanBodyBones.</summary>
         public static Player MakePlayer()

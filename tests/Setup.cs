@@ -35,13 +35,7 @@ namespace ValheimBikeMod.Tests
         string ConfigPath => Path.Combine(Root, "BepInEx", "config", ValheimBikePlugin.PluginGuid + ".cfg");
         protected string ConfigText => File.ReadAllText(ConfigPath);
 
-        /// <summary>Holds the keys for the frames, then lets them go.</summary>
-        protected static void Hold(int frames, params KeyCode[] keys)
-        {
-            foreach (KeyCode k in keys) UnityEngine.Input.Hold(k);
-            Host.Step(frames);
-            foreach (KeyCode k in keys) UnityEngine.Input.Release(k);
-        }
+        protected static void Hold(int frames, params KeyCode[] keys) => World.Hold(frames, keys);
 
         protected bool Use(Player p = null, bool hold = false) => ((Interactable)W.Mount).Interact(p ?? W.Player, hold, false);
 
